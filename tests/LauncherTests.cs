@@ -69,6 +69,9 @@ public class LauncherTests
         return folder;
     }
 
+    // Encodes an argument of --replace-launcher as LauncherUpgrade.Check does.
+    internal static string Encode(string text) { return Convert.ToBase64String(Encoding.UTF8.GetBytes(text)); }
+
     static string ClientWithOldPack()
     {
         string root = NewFolder();
@@ -155,7 +158,6 @@ public class LauncherTests
     {
         Assert.False(LauncherUpgrade.ReplaceMode(new[] { "--local", "juego" }));
         string other = Path.Combine(Path.GetDirectoryName(typeof(LauncherUpgrade).Assembly.Location), "Otro.exe");
-        Func<string, string> encode = text => Convert.ToBase64String(Encoding.UTF8.GetBytes(text));
-        Assert.Throws<IOException>(() => LauncherUpgrade.ReplaceMode(new[] { "--replace-launcher", "1", encode(other), encode(" ") }));
+        Assert.Throws<IOException>(() => LauncherUpgrade.ReplaceMode(new[] { "--replace-launcher", "1", Encode(other), Encode(" ") }));
     }
 }

@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
-using System.Text;
 using System.Threading;
 using Xunit;
 
@@ -19,10 +18,11 @@ public class WindowTests
     }
 
     // A launcher folder that holds only the launcher, so no self-update is checked.
-    static string Launcher(string folder)
+    static string Launcher()
     {
-        File.Copy(Built, Path.Combine(folder, "Jugar-IxlaVia.exe"));
-        return Path.Combine(folder, "Jugar-IxlaVia.exe");
+        string launcher = Path.Combine(LauncherTests.NewFolder(), "Jugar-IxlaVia.exe");
+        File.Copy(Built, launcher);
+        return launcher;
     }
 
     static bool WaitFor(Func<bool> condition)
@@ -71,7 +71,7 @@ public class WindowTests
     [Fact]
     public void Local_client_opens_settings_then_plays_and_closes()
     {
-        string client = Client(), launcher = Launcher(LauncherTests.NewFolder());
+        string client = Client(), launcher = Launcher();
         using (var process = Run("mono", "\"" + launcher + "\" --local \"" + client + "\""))
         {
             Assert.True(WaitFor(() => Log(launcher).Contains("Cliente local listo")), Log(launcher));
@@ -86,7 +86,7 @@ public class WindowTests
     [Fact]
     public void Local_client_without_a_required_file_is_refused()
     {
-        string launcher = Launcher(LauncherTests.NewFolder());
+        string launcher = Launcher();
         using (var process = Run("mono", "\"" + launcher + "\" --local \"" + Client("pack/maps.epk") + "\""))
         {
             bool refused = WaitFor(() => Log(launcher).Contains("Falta pack/maps.epk"));
@@ -102,9 +102,8 @@ public class WindowTests
         File.WriteAllText(old, "versión anterior");
         File.Copy(Built, next);
         string image = Path.Combine(folder, "vista.png");
-        Func<string, string> encode = text => Convert.ToBase64String(Encoding.UTF8.GetBytes(text));
         using (var previous = Run("sleep", "2"))
-        using (var replacer = Run("mono", "\"" + next + "\" --replace-launcher " + previous.Id + " " + encode(old) + " " + encode("--preview \"" + image + "\"")))
+        using (var replacer = Run("mono", "\"" + next + "\" --replace-launcher " + previous.Id + " " + LauncherTests.Encode(old) + " " + LauncherTests.Encode("--preview \"" + image + "\"")))
         {
             Assert.True(replacer.WaitForExit(60000) && replacer.ExitCode == 0);
             Assert.True(previous.HasExited);
