@@ -174,8 +174,9 @@ sealed class IxlaViaWindow : Form
             {
                 SetStatus("Comprobando el launcher…", "Buscando una versión nueva.", 0);
                 // Hands the local mode and folder to the restarted launcher. The folder is quoted
-                // so paths with spaces survive.
-                string launchArgs = local ? "--local \"" + root + "\"" : "";
+                // so paths with spaces survive, and trailing backslashes are doubled so a drive
+                // root's backslash does not escape the closing quote.
+                string launchArgs = local ? "--local \"" + root + new string('\\', root.Length - root.TrimEnd('\\').Length) + "\"" : "";
                 if (await Task.Run(() => LauncherUpgrade.Check(IxlaViaLauncher.ReadSource(launcherDirectory), launchArgs)))
                 {
                     // Clears working before Close, because the FormClosing handler cancels any

@@ -95,6 +95,29 @@ public class WindowTests
         }
     }
 
+    // Needs root: the patch server stand-in serves the official address through the hosts file.
+    [Fact]
+    public void Local_launcher_updates_itself_and_restarts_on_a_folder_ending_in_a_backslash()
+    {
+        string launcher = Launcher(), published = LauncherTests.NewFolder(), client = Client();
+        File.AppendAllText(launcher, "versión anterior");
+        File.WriteAllText(Path.Combine(Path.GetDirectoryName(launcher), "Servidor-Parche.txt"), "https://patch-server.example/parches/");
+        File.Copy(Built, Path.Combine(published, "Jugar-IxlaVia.exe"));
+        // Stands for a drive root, whose path ends in a backslash.
+        Directory.Move(client, client + "\\");
+        string stub = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs", "patch-server");
+        using (var server = Process.Start(new ProcessStartInfo("python3", "\"" + stub + "\" \"" + published + "\"") { UseShellExecute = false, RedirectStandardOutput = true }))
+        {
+            server.StandardOutput.ReadLine();
+            Run("mono", "\"" + launcher + "\" --local \"" + client + "\\\\\"").Dispose();
+            bool restarted = WaitFor(() => Log(launcher).Contains("Cliente local listo"));
+            Run("pkill", "-f " + Path.GetDirectoryName(launcher)).WaitForExit();
+            server.Kill();
+            Assert.True(restarted, Log(launcher));
+        }
+        Assert.Equal(File.ReadAllBytes(Built), File.ReadAllBytes(launcher));
+    }
+
     [Fact]
     public void Replace_mode_waits_for_the_old_launcher_then_overwrites_and_restarts_it()
     {
