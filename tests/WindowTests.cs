@@ -101,7 +101,7 @@ public class WindowTests
     {
         string launcher = Launcher(), published = LauncherTests.NewFolder(), client = Client();
         File.AppendAllText(launcher, "versión anterior");
-        File.WriteAllText(Path.Combine(Path.GetDirectoryName(launcher), "Servidor-Parche.txt"), "https://patch-server.example/parches/");
+        File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Servidor-Parche.txt"), Path.Combine(Path.GetDirectoryName(launcher), "Servidor-Parche.txt"));
         File.Copy(Built, Path.Combine(published, "Jugar-IxlaVia.exe"));
         // Stands for a drive root, whose path ends in a backslash.
         Directory.Move(client, client + "\\");
