@@ -4,12 +4,9 @@ using System.Text;
 using System.Threading;
 using System.IO;
 using System.Net;
-using System.Drawing.Drawing2D;
-using System.Windows.Forms;
 using System.Security.Cryptography;
 using System.Reflection;
 using System.Text.RegularExpressions;
-using System.Media;
 
 internal static class LauncherUpgrade {
     private static string Digest(string file) {
