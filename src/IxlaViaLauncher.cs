@@ -71,9 +71,9 @@ internal static class IxlaViaLauncher
         string extension = Path.GetExtension(relative);
         // Entries must sit under one of these top-level folders, or be a root DLL or one of the
         // two root executables.
-        bool bgm = relative.Split('/').Length > 1 && Array.Exists(new string[] { "pack", "BGM", "lib", "miles" }, dir => dir == relative.Split('/')[0]);
-        bool root_dll = relative.Split('/').Length == 1 && (extension.Equals(".dll", StringComparison.OrdinalIgnoreCase) || relative == "metin2client.exe" || relative == "config.exe");
-        if (!bgm && !root_dll) throw new InvalidDataException("El parche contiene un archivo ajeno al cliente.");
+        bool inClientFolder = relative.Split('/').Length > 1 && Array.Exists(new string[] { "pack", "BGM", "lib", "miles" }, dir => dir == relative.Split('/')[0]);
+        bool rootFile = relative.Split('/').Length == 1 && (extension.Equals(".dll", StringComparison.OrdinalIgnoreCase) || relative == "metin2client.exe" || relative == "config.exe");
+        if (!inClientFolder && !rootFile) throw new InvalidDataException("El parche contiene un archivo ajeno al cliente.");
         string combined = root;
         foreach (string part in relative.Split('/')) {
             combined = Path.Combine(combined, part);
