@@ -169,8 +169,8 @@ sealed class IxlaViaWindow : Form
         play.Enabled = check.Enabled = settings.Enabled = folder.Enabled = false;
         try
         {
-            var launcherPack = Path.Combine(launcherDirectory, "Servidor-Parche.txt");
-            if (File.Exists(launcherPack))
+            var launcherSource = Path.Combine(launcherDirectory, "Servidor-Parche.txt");
+            if (File.Exists(launcherSource))
             {
                 SetStatus("Comprobando el launcher…", "Buscando una versión nueva.", 0);
                 // Hands the local mode and folder to the restarted launcher. The folder is quoted
