@@ -255,7 +255,6 @@ sealed class IxlaViaWindow : Form
             CheckClientFiles(root);
             // Keeps the current percent so the bar does not reset while launching.
             SetStatus("Abriendo IxlaVia…", "Comprobando el arranque del cliente.", percent);
-            Func<bool> waitForClientStart = null;
             using (var process = Process.Start(new ProcessStartInfo(Path.Combine(root, "metin2client.exe"))
             {
                 WorkingDirectory = root,
@@ -265,8 +264,7 @@ sealed class IxlaViaWindow : Form
             if (process == null) throw new IOException("Windows no inició el cliente.");
             // The client counts as started if it is still running after 4 seconds. If it exits
             // sooner, that is reported as a startup failure with its exit code.
-            if (waitForClientStart == null) waitForClientStart = () => process.WaitForExit(4000);
-            if (await Task.Run(waitForClientStart))
+            if (await Task.Run(() => process.WaitForExit(4000)))
                 throw new IOException(string.Format("El cliente se cerró al arrancar (código 0x{0:X8}).", process.ExitCode));
             }
             closeAfterLaunch = true;
