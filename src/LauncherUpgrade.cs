@@ -21,7 +21,7 @@ internal static class LauncherUpgrade {
         old=Path.GetFullPath(old);
         if(!String.Equals(Path.GetDirectoryName(old),Path.GetDirectoryName(current),StringComparison.OrdinalIgnoreCase)||Path.GetFileName(old)!="Jugar-IxlaVia.exe") throw new IOException("Destino de launcher inválido");
         // Polls for up to 30 seconds, since Mono cannot wait on a process that is not its child.
-        try { Process p=Process.GetProcessById(pid); using(p){ for(int w=0;!p.HasExited;w++) { if(w==300) throw new IOException("El launcher anterior sigue abierto"); Thread.Sleep(100); } } } catch(ArgumentException) {}
+        try { using(Process p=Process.GetProcessById(pid)){ for(int w=0;!p.HasExited;w++) { if(w==300) throw new IOException("El launcher anterior sigue abierto"); Thread.Sleep(100); } } } catch(ArgumentException) {}
         for(int i=0;;i++) { try { File.Copy(current,old,true); break; } catch(IOException) { if(i==20) throw; Thread.Sleep(500); } }
         Process.Start(new ProcessStartInfo(old,Encoding.UTF8.GetString(Convert.FromBase64String(args[3]))){UseShellExecute=true,WorkingDirectory=Path.GetDirectoryName(old)});
         return true;
