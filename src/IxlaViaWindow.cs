@@ -81,7 +81,7 @@ sealed class IxlaViaWindow : Form
             Cursor = Cursors.Hand, UseVisualStyleBackColor = false
         };
         button.FlatAppearance.BorderSize = 0;
-        button.FlatAppearance.MouseOverBackColor = Color.FromArgb(50, 225, 183, 118);
+        button.FlatAppearance.MouseOverBackColor = Color.FromArgb(50, Gold);
         button.Click += (sender, args) => action();
         Controls.Add(button);
         return button;
