@@ -202,7 +202,7 @@ sealed class IxlaViaWindow : Form
             {
                 // A patch source file beside the launcher takes precedence. Without one, the
                 // source is read from the game folder.
-                var sourceDirectory = File.Exists(Path.Combine(launcherDirectory, "Servidor-Parche.txt")) ? launcherDirectory : root;
+                var sourceDirectory = File.Exists(launcherSource) ? launcherDirectory : root;
                 var source = IxlaViaLauncher.ReadSource(sourceDirectory);
                 int changed = await Task.Run(() => IxlaViaLauncher.Update(root, source, ReportProgress));
                 CheckClientFiles(root);
